@@ -107,7 +107,7 @@ namespace SelmeNex.Services
 
         public string GetGameExecutablePath()
         {
-            return Path.Combine(Settings.GamePath, "system", "l2.exe");
+            return Path.Combine(Settings.GamePath, "system", Settings.GameExecutable);
         }
     }
 }
