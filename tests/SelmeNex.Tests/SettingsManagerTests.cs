@@ -23,7 +23,6 @@ namespace SelmeNex.Tests
             manager.Settings.LastCheckedVersion = "1.5";
             manager.Settings.LastCheckDate = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Local);
             manager.Settings.FilesAreUpToDate = true;
-            manager.Settings.GameExecutable = "game.exe";
             manager.Save();
 
             var loaded = new SettingsManager();
@@ -33,7 +32,7 @@ namespace SelmeNex.Tests
             Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), loaded.Settings.LastCheckDate);
             Assert.True(loaded.Settings.FilesAreUpToDate);
             Assert.True(loaded.IsGamePathValid());
-            Assert.Equal(Path.Combine(_dataHome, "system", "game.exe"), loaded.GetGameExecutablePath());
+            Assert.Equal(Path.Combine(_dataHome, "system", "L2.exe"), loaded.GetGameExecutablePath());
         }
 
         [Fact]
