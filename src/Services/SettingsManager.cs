@@ -101,8 +101,7 @@ namespace SelmeNex.Services
             if (string.IsNullOrEmpty(Settings.GamePath))
                 return false;
 
-            var gameDir = Settings.GamePath;
-            return Directory.Exists(gameDir);
+            return Directory.Exists(Settings.GamePath);
         }
 
         public string GetGameExecutablePath()
